@@ -86,13 +86,13 @@ namespace System.Synchronization.Tasks.Extensions
         /// <param name="task">The <see cref="Task"/> that represents the operation to wait for.</param>
         /// <param name="cancellationToken">The <see cref="CancellationToken"/> to observe while waiting for <paramref name="task"/> to complete.</param>
         /// <remarks>The caller will be blocked until <paramref name="task"/> completes successfully or raises an exception.</remarks>
-        public static void WaitForCompletion(this Task task, CancellationToken cancellationToken) => task.WaitForCompletion(-1, cancellationToken);
+        public static void WaitForCompletion(this Task task, CancellationToken cancellationToken) => task.WaitForCompletion(Timeout.Infinite, cancellationToken);
         /// <summary>
         /// Waits for the <see cref="Task"/> to complete execution.
         /// </summary>
         /// <param name="task">The <see cref="Task"/> that represents the operation to wait for.</param>
         /// <remarks>The caller will be blocked until <paramref name="task"/> completes successfully or raises an exception.</remarks>
-        public static void WaitForCompletion(this Task task) => task.WaitForCompletion(-1, CancellationToken.None);
+        public static void WaitForCompletion(this Task task) => task.WaitForCompletion(Timeout.Infinite, CancellationToken.None);
 
         /// <summary>
         /// Waits for the <see cref="Task"/> to complete execution, passing in an 
@@ -126,13 +126,13 @@ namespace System.Synchronization.Tasks.Extensions
         /// <param name="task">The <see cref="Task"/> that represents the operation to wait for.</param>
         /// <param name="cancellationToken">The <see cref="CancellationToken"/> to observe while waiting for <paramref name="task"/> to complete.</param>
         /// <param name="token">The <see cref="CancellationToken"/> to use while checking the status of <paramref name="task"/>.</param>
-        public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken cancellationToken, CancellationToken token) => task.WaitForCompletionAndCheckStatus(-1, cancellationToken, token);
+        public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken cancellationToken, CancellationToken token) => task.WaitForCompletionAndCheckStatus(Timeout.Infinite, cancellationToken, token);
         /// <summary>
         /// Waits for the <see cref="Task"/> to complete execution.
         /// </summary>
         /// <param name="task">The <see cref="Task"/> that represents the operation to wait for.</param>
         /// <param name="token">The <see cref="CancellationToken"/> to use while checking the status of <paramref name="task"/>.</param>
         /// <remarks>The caller will be blocked until <paramref name="task"/> completes successfully or raises an exception.</remarks>
-        public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken token) => task.WaitForCompletionAndCheckStatus(-1, CancellationToken.None, token);
+        public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken token) => task.WaitForCompletionAndCheckStatus(Timeout.Infinite, CancellationToken.None, token);
     }
 }
